@@ -80,7 +80,7 @@ namespace Lansavia.Unity.CrossPromo.Tests
         }
 
         [Fact]
-        public void ABannerClickStoresTheClickAndLaunchesTheInstalledGameElseOpensItsMobileURL()
+        public void ABannerClickLaunchesTheInstalledGameElseOpensItsMobileURL()
         {
             Program.Run(Start("1", player, "com.lansavia.game2"), "click banner");
             Assert.Contains("startActivity com.lansavia.game2", output.ToString());
