@@ -23,9 +23,9 @@ namespace Lansavia.Unity.CrossPromo.Tests
 
         [Theory]
         [InlineData(100, 100, 0, 0.1f, 450, 450)]
-        [InlineData(400, 100, 0, 0, 1000, 250)]
-        [InlineData(100, 200, 90, 0, 500, 1000)]
-        public void SizeToParentFitsByHeightElseByWidthAndSwapsTheBoundsWhenRotated(int textureWidth, int textureHeight, float rotation, float padding, float width, float height)
+        [InlineData(400, 100, 0, null, 1000, 250)]
+        [InlineData(100, 200, 90, 0f, 500, 1000)]
+        public void SizeToParentFitsByHeightElseByWidthAndSwapsTheBoundsWhenRotated(int textureWidth, int textureHeight, float rotation, float? padding, float width, float height)
         {
             var parent = new GameObject("parent");
             parent.transform.sizeDelta = new Vector2(1000, 500);
@@ -34,7 +34,8 @@ namespace Lansavia.Unity.CrossPromo.Tests
             image.transform.eulerAngles = new Vector3(0, 0, rotation);
             image.GetComponent<RawImage>().texture = new Texture2D(textureWidth, textureHeight);
 
-            Vector2 size = image.GetComponent<RawImage>().SizeToParent(padding);
+            RawImage raw = image.GetComponent<RawImage>();
+            Vector2 size = padding == null ? raw.SizeToParent() : raw.SizeToParent(padding.Value);
 
             Assert.Equal(width, size.x, 3);
             Assert.Equal(height, size.y, 3);

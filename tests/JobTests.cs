@@ -108,6 +108,14 @@ namespace Lansavia.Unity.CrossPromo.Tests
             Program.Run(promo, "click archieveTaskReturn");
             Assert.DoesNotContain("archieveTask", Program.Screen(promo));
             Assert.Contains("startActivity com.lansavia.game1", output.ToString());
+
+            // Brought to game 1 by game 3, the player launches game 2 from game 1's banner, then achieves game 1's task.
+            Program.Run(Start("3"), "click banner");
+            promo = Start("1");
+            Program.Run(promo, "click banner");
+            Program.Run(promo, "achieve level3");
+            Program.Run(promo, "click archieveTaskReturn");
+            Assert.Contains("OpenURL https://games.lansavia.com/game3.apk", output.ToString());
         }
 
         [Fact]

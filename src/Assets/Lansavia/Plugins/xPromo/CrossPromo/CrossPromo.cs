@@ -88,6 +88,10 @@ namespace Lansavia.Unity.CrossPromo
         /// </summary>
         private CampaignInfo campaignInfo;
         /// <summary>
+        /// Campaign information of the game that brought the player, to launch it again.
+        /// </summary>
+        private CampaignInfo originalGameInfo;
+        /// <summary>
         /// Set to true once <see cref="Initialize"/> has succeeded.
         /// </summary>
         private bool initialized;
@@ -295,6 +299,7 @@ namespace Lansavia.Unity.CrossPromo
                 Debug.Log("*********** XPROMO RECORD END");
 
                 campaignInfo = response.data;
+                originalGameInfo = response.data;
 
                 Debug.Log("*********** XPROMO RECORD SAVE");
 
@@ -377,9 +382,14 @@ namespace Lansavia.Unity.CrossPromo
 
         private void LaunchOriginalGame()
         {
+            if (originalGameInfo == null)
+            {
+                return;
+            }
+
             Debug.Log("CrossPromo Launching original game!");
 
-            LaunchHelper.LaunchGame(campaignInfo.source_mobile_bundle, campaignInfo.source_mobile_url, campaignInfo.source_game_url, campaignInfo.target);
+            LaunchHelper.LaunchGame(originalGameInfo.source_mobile_bundle, originalGameInfo.source_mobile_url, originalGameInfo.source_game_url, originalGameInfo.target);
         }
 
         private void CloseTaskArchievedBanner()

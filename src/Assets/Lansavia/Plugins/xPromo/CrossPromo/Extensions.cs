@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 static class CanvasExtensions
 {
-    public static Vector2 SizeToParent(this RawImage image, float padding = 1)
+    public static Vector2 SizeToParent(this RawImage image, float padding = 0)
     {
         var parent = image.transform.parent.GetComponentInParent<RectTransform>();
         var imageTransform = image.GetComponent<RectTransform>();
