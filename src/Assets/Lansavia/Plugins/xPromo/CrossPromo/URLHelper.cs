@@ -79,7 +79,7 @@ namespace Lansavia.Unity.CrossPromo
     {
         public static Dictionary<string, string> GetURLParametes()
         {
-            Dictionary<string, string> stringDictionary = new Dictionary<string, string>();
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
             string absoluteUri = Application.absoluteURL;
 
             string queryString = string.Empty;
@@ -90,21 +90,20 @@ namespace Lansavia.Unity.CrossPromo
                 queryString = absoluteUri.Split('?')[1];
             }
 
-            string[] array1 = queryString.Split(new char[]
+            string[] pairs = queryString.Split(new char[]
               {
                 '?',
                 '&'
               }, StringSplitOptions.RemoveEmptyEntries);
-            char[] chArray = new char[1] { '=' };
-            for (int index = 0; index < array1.Length; ++index)
+            for (int index = 0; index < pairs.Length; ++index)
             {
-                string[] array2 = array1[index].Split(chArray, StringSplitOptions.None);
-                if (array2.Length >= 2)
-                    stringDictionary.Add(UnityWebRequest.UnEscapeURL(array2[0]), UnityWebRequest.UnEscapeURL(array2[1]));
-                else if (array2.Length == 1)
-                    stringDictionary.Add(UnityWebRequest.UnEscapeURL(array2[0]), string.Empty);
+                string[] pair = pairs[index].Split('=');
+                if (pair.Length >= 2)
+                    parameters.Add(UnityWebRequest.UnEscapeURL(pair[0]), UnityWebRequest.UnEscapeURL(pair[1]));
+                else if (pair.Length == 1)
+                    parameters.Add(UnityWebRequest.UnEscapeURL(pair[0]), string.Empty);
             }
-            return stringDictionary;
+            return parameters;
         }
 
         public static string GetPlayerIdFromURL()
