@@ -6,7 +6,7 @@ namespace Lansavia.Unity.CrossPromo
     {
         public static void LaunchGame(string androidBundle, string androidApkUrl, string browserUrl, string target = "_blank")
         {
-            // Verificar se a aplica  instalada com base no nome do pacote passado como parmetro
+            // Verificar se a aplicação está instalada com base no nome do pacote passado como parâmetro
             AndroidJavaClass cls_UnityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             AndroidJavaObject obj_Activity = cls_UnityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
 
